@@ -124,7 +124,7 @@ namespace GestionArchivePop.Tests
 			// The tar and the descriptor are each checked against their own manifest.
 			foreach (int iEntree in new[] { 0, 42 })
 			{
-				string sArchive = Construit(archive, Fichier("a.txt", Aleatoire(10)));
+				string sArchive = Construit(Nouvelle(), Fichier("a.txt", Aleatoire(10)));
 				Assert.True(archive.verifieArchive(sArchive));
 
 				using (ZipArchive zip = ZipFile.Open(sArchive, ZipArchiveMode.Update))
