@@ -627,11 +627,11 @@ namespace GestionArchivePop
 					// computed.
 					this.m_NumeroArchive = StringTable.Strings.Get(854);
 
-					// generation du descriptif
-					genereDesc(m_FileDescPath, m_FileDescManifestePath);
-
 					// informations du fichier fing
 					this.m_DatafileName = StringTable.Strings.Get(860);
+
+					// generation du descriptif
+					genereDesc(m_FileDescPath, m_FileDescManifestePath);
 
 					// Création de l'archive POP a envoyé au point de controle
 					artzlZip.EmptyLOF();

@@ -155,6 +155,7 @@ namespace GestionArchivePop.Tests
 			Assert.Equal("nouvelle-signature", archive.SignaturePOP);
 			Assert.Equal(Nom(848), archive.NbPartiesArchive);
 			Assert.Equal(Nom(854), archive.NumeroArchive);
+			Assert.Equal(Nom(860), archive.DatafileName);
 			Assert.Equal("Finess-valeur", archive.Finess);
 			Assert.Empty(Directory.GetFiles(m_Temp));
 		}
