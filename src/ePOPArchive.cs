@@ -779,17 +779,17 @@ namespace GestionArchivePop
 		/// <summary>
 		/// Deletes the folder recursively with all its contents; a missing folder is a no-op.
 		/// </summary>
-		private void supprimeDossier(string sFile)
+		private void supprimeDossier(string sFolder)
 		{
-			if (Directory.Exists(sFile))
+			if (Directory.Exists(sFolder))
 			{
 				try
 				{
-					Directory.Delete(sFile , true);
+					Directory.Delete(sFolder , true);
 				}
 				catch (Exception ex)
 				{
-					throw new Exception(StringTable.Strings.Get(1142) + sFile + StringTable.Strings.Get(1032) + ex.Message);
+					throw new Exception(StringTable.Strings.Get(1142) + sFolder + StringTable.Strings.Get(1032) + ex.Message);
 				}
 			}
 		}
