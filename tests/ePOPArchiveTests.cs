@@ -216,7 +216,7 @@ namespace GestionArchivePop.Tests
 			using (ZipArchive tar = new ZipArchive(new MemoryStream(Lit(archive.ArchiveFilePath, Nom(0)))))
 			using (ZipArchive pmsi = new ZipArchive(tar.GetEntry(Nom(20)).Open()))
 				Assert.Equal(new[] { "b.txt" }, pmsi.Entries.Select(e => e.Name));
-			archive.recupereInfosArchive(Path.Combine(m_Dossier, "seconde.zip"));
+			archive.recupereInfosArchive(archive.ArchiveFilePath);
 			Assert.Equal("", archive.Finess);
 		}
 
